@@ -19,8 +19,8 @@ namespace System.Net.Sockets
 	/// </summary>
 	public class Socket : ISocket, IDisposable
 	{
-		Windows.Networking.Sockets.StreamSocket streamSocket;
-		Windows.Networking.Sockets.StreamSocketListener streamSocketListener;
+		global::Windows.Networking.Sockets.StreamSocket streamSocket;
+		global::Windows.Networking.Sockets.StreamSocketListener streamSocketListener;
 		ManualResetEvent socketQueueEvt;
 		Queue<Socket> socketQueue;
 		bool disposed;
@@ -59,7 +59,7 @@ namespace System.Net.Sockets
 		/// Wraps an accepted connection and reads the remote address and port from the Windows
 		/// Runtime socket information.
 		/// </summary>
-		Socket(Windows.Networking.Sockets.StreamSocket streamSocket) : this()
+		Socket(global::Windows.Networking.Sockets.StreamSocket streamSocket) : this()
 		{
 			this.streamSocket = streamSocket;
 			IPAddress add = IPAddress.Parse(streamSocket.Information.RemoteAddress.CanonicalName);
@@ -71,7 +71,7 @@ namespace System.Net.Sockets
 		{
 			if (args.Socket != null)
 			{
-				IPAddress add = new IPAddress( args.Socket.Information.RemoteHostName );
+				IPAddress add = IPAddress.Parse(args.Socket.Information.RemoteHostName.CanonicalName);
 				// Connections whose address fails the filter are closed at once and never queued.
 				if (!Filtering.CheckAddress(add))
 				{
@@ -166,7 +166,7 @@ namespace System.Net.Sockets
 		void Connect(EndPoint remoteEP)
 		{
 			IPEndPoint ep = (IPEndPoint)remoteEP;
-			streamSocket = new Windows.Networking.Sockets.StreamSocket();
+			streamSocket = new global::Windows.Networking.Sockets.StreamSocket();
 			try {
 				streamSocket.ConnectAsync(ep.Address.HostName, ep.Port.ToString()).GetAwaiter().GetResult();
 			} catch(TaskCanceledException) {

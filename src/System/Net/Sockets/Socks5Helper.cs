@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using Windows.Networking.Sockets;
 using Windows.Networking;
 using Windows.Storage.Streams;
+using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading.Tasks;
 namespace System.Net.Sockets
 {

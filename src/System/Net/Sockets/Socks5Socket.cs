@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using Windows.Networking.Sockets;
 using Windows.Storage.Streams;
+using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.Networking;
 using System.Threading.Tasks;
 

@@ -8,6 +8,8 @@ using Windows.Networking.Sockets;
 using System.Collections.Generic;
 using Windows.Networking;
 using Windows.Storage.Streams;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Text;
 
 namespace System.Net.Sockets
 {
@@ -114,8 +116,9 @@ namespace System.Net.Sockets
         }
 
         /// <summary>
-        /// Asks a fixed external echo service for this socket's public address: replies of 6 bytes
-        /// are IPv4 plus port and 18 bytes IPv6 plus port, and anything else is ignored.
+        /// Asks the echo service that Configuration.EchoServer names for this socket's public
+        /// address: replies of 6 bytes are IPv4 plus port and 18 bytes IPv6 plus port, and anything
+        /// else is ignored.
         /// </summary>
         private IPEndPoint GetPublicEndPoint(DatagramSocket inner)
         {
@@ -148,7 +151,8 @@ namespace System.Net.Sockets
                 // Four attempts with 1 s waits, so it gives up after about 4 seconds.
                 for (int att = 4; att > 0; att--)
                 {
-                    using (var writer = inner.GetOutputStreamAsync(new HostName("203.0.113.10"), ((int)36541).ToString()).AsTask().GetAwaiter().GetResult())
+                    // The echo service is the one Configuration.EchoServer names.
+                    using (var writer = inner.GetOutputStreamAsync(Configuration.EchoServer.Address.HostName, Configuration.EchoServer.Port.ToString()).AsTask().GetAwaiter().GetResult())
                     {
                         writer.WriteAsync(Configuration.ZeroBuffer).AsTask().GetAwaiter().GetResult();
                     }
@@ -170,7 +174,7 @@ namespace System.Net.Sockets
 
         private void MessageReceivedHandler(DatagramSocket sender, DatagramSocketMessageReceivedEventArgs args)
         {
-            IPAddress remote = new IPAddress(args.RemoteAddress);
+            IPAddress remote = IPAddress.Parse(args.RemoteAddress.CanonicalName);
             IPEndPoint clientEP = new IPEndPoint(remote, int.Parse(args.RemotePort));
 
             // Only datagrams from the relay are accepted; everything else is dropped.
