@@ -1,5 +1,6 @@
 extern alias Lib;
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -20,10 +21,15 @@ public class SocketTests
         return port;
     }
 
+    internal static IPEndPoint EndPointOf(TcpListener listener)
+    {
+        return new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+    }
+
     /// <summary>
     /// Sends "ping" on the socket, checks that the peer got it, and returns what the peer answers.
     /// </summary>
-    internal static string PingPong(ISocket socket, NetworkStream peer)
+    internal static string PingPong(ISocket socket, Stream peer)
     {
         var ping = Encoding.ASCII.GetBytes("ping");
         Assert.Equal(4, socket.EndSend(socket.BeginSend(ping, 0, 4, SocketFlags.None, null, null)));
@@ -41,11 +47,10 @@ public class SocketTests
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        var target = new IPEndPoint(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
         using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
         {
             Assert.Equal(0, socket.Receive(new byte[4], 0, 4, SocketFlags.None));
-            socket.EndConnect(socket.BeginConnect(target, null, null));
+            socket.EndConnect(socket.BeginConnect(EndPointOf(listener), null, null));
             Assert.True(socket.Connected);
             using (var peer = listener.AcceptTcpClient())
                 Assert.Equal("pong", PingPong(socket, peer.GetStream()));
