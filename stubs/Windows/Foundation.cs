@@ -1,5 +1,6 @@
 // Stands in for the Windows Runtime (Windows.Foundation async types and their Task bridge):
 // each async operation here is a plain Task.
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
@@ -16,11 +17,25 @@ namespace Windows.Foundation
     {
         internal Task Task;
         internal AsyncInfo(Task task) { Task = task; }
+
+        /// <summary>
+        /// Runs the blocking work on a thread of its own: like the Windows Runtime's, these
+        /// operations never wait for the caller's thread pool, which Begin/End callers fill.
+        /// </summary>
+        internal static AsyncInfo Run(Action work)
+        {
+            return new AsyncInfo(Task.Factory.StartNew(work, TaskCreationOptions.LongRunning));
+        }
     }
 
     class AsyncInfo<TResult, TProgress> : AsyncInfo, IAsyncOperation<TResult>, IAsyncOperationWithProgress<TResult, TProgress>
     {
         internal AsyncInfo(Task<TResult> task) : base(task) { }
+
+        internal static AsyncInfo<TResult, TProgress> Run(Func<TResult> work)
+        {
+            return new AsyncInfo<TResult, TProgress>(Task.Factory.StartNew(work, TaskCreationOptions.LongRunning));
+        }
     }
 }
 

@@ -78,14 +78,12 @@ namespace Windows.Networking.Sockets
 
         public IAsyncAction ConnectAsync(HostName remoteHostName, string remoteServiceName)
         {
-            return new AsyncInfo(Connect(remoteHostName.CanonicalName, int.Parse(remoteServiceName, CultureInfo.InvariantCulture)));
-        }
-
-        async Task Connect(string host, int port)
-        {
-            var connecting = new TcpClient();
-            await connecting.ConnectAsync(host, port);
-            Open(connecting);
+            return AsyncInfo.Run(() =>
+            {
+                var connecting = new TcpClient();
+                connecting.Connect(remoteHostName.CanonicalName, int.Parse(remoteServiceName, CultureInfo.InvariantCulture));
+                Open(connecting);
+            });
         }
 
         /// <summary>
@@ -93,14 +91,12 @@ namespace Windows.Networking.Sockets
         /// </summary>
         public IAsyncAction UpgradeToSslAsync(SocketProtectionLevel protectionLevel, HostName validationHostName)
         {
-            return new AsyncInfo(Upgrade(validationHostName.CanonicalName));
-        }
-
-        async Task Upgrade(string host)
-        {
-            var ssl = new SslStream(stream);
-            await ssl.AuthenticateAsClientAsync(host);
-            stream = ssl;
+            return AsyncInfo.Run(() =>
+            {
+                var ssl = new SslStream(stream);
+                ssl.AuthenticateAsClient(validationHostName.CanonicalName);
+                stream = ssl;
+            });
         }
 
         public void Dispose()
@@ -130,12 +126,12 @@ namespace Windows.Networking.Sockets
 
         public IAsyncAction BindEndpointAsync(HostName localHostName, string localServiceName)
         {
-            return new AsyncInfo(Task.Run(() =>
+            return AsyncInfo.Run(() =>
             {
                 listener = new TcpListener(IPAddress.Parse(localHostName.CanonicalName), int.Parse(localServiceName, CultureInfo.InvariantCulture));
                 listener.Start();
                 new Thread(AcceptLoop) { IsBackground = true }.Start();
-            }));
+            });
         }
 
         void AcceptLoop()
@@ -192,11 +188,11 @@ namespace Windows.Networking.Sockets
 
         public IAsyncAction BindEndpointAsync(HostName localHostName, string localServiceName)
         {
-            return new AsyncInfo(Task.Run(() =>
+            return AsyncInfo.Run(() =>
             {
                 client = new UdpClient(new IPEndPoint(IPAddress.Parse(localHostName.CanonicalName), int.Parse(localServiceName, CultureInfo.InvariantCulture)));
                 new Thread(ReceiveLoop) { IsBackground = true }.Start();
-            }));
+            });
         }
 
         void ReceiveLoop()
@@ -243,7 +239,7 @@ namespace Windows.Networking.Sockets
             public IAsyncOperationWithProgress<uint, uint> WriteAsync(IBuffer buffer)
             {
                 var data = (ArrayBuffer)buffer;
-                return new AsyncInfo<uint, uint>(Task.Run(() => (uint)socket.SendTo(data.Array, data.Offset, (int)data.Length, SocketFlags.None, remote)));
+                return AsyncInfo<uint, uint>.Run(() => (uint)socket.SendTo(data.Array, data.Offset, (int)data.Length, SocketFlags.None, remote));
             }
 
             public void Dispose()

@@ -2,7 +2,6 @@
 // a buffer is a window on a byte array, a stream is the framework's Stream.
 using System;
 using System.IO;
-using System.Threading.Tasks;
 using Windows.Foundation;
 using Windows.Storage.Streams;
 
@@ -61,18 +60,18 @@ namespace Windows.Storage.Streams
 
         public IAsyncOperationWithProgress<IBuffer, uint> ReadAsync(IBuffer buffer, uint count, InputStreamOptions options)
         {
-            return new AsyncInfo<IBuffer, uint>(Read((ArrayBuffer)buffer, (int)count, options));
+            return AsyncInfo<IBuffer, uint>.Run(() => Read((ArrayBuffer)buffer, (int)count, options));
         }
 
         /// <summary>
         /// Partial returns what one read gives; None reads until count bytes or the end of the stream.
         /// </summary>
-        async Task<IBuffer> Read(ArrayBuffer buffer, int count, InputStreamOptions options)
+        IBuffer Read(ArrayBuffer buffer, int count, InputStreamOptions options)
         {
             int total = 0, read;
             do
             {
-                read = await stream().ReadAsync(buffer.Array, buffer.Offset + total, count - total);
+                read = stream().Read(buffer.Array, buffer.Offset + total, count - total);
                 total += read;
             } while (options == InputStreamOptions.None && read > 0 && total < count);
             buffer.Length = (uint)total;
@@ -81,13 +80,12 @@ namespace Windows.Storage.Streams
 
         public IAsyncOperationWithProgress<uint, uint> WriteAsync(IBuffer buffer)
         {
-            return new AsyncInfo<uint, uint>(Write((ArrayBuffer)buffer));
-        }
-
-        async Task<uint> Write(ArrayBuffer buffer)
-        {
-            await stream().WriteAsync(buffer.Array, buffer.Offset, (int)buffer.Length);
-            return buffer.Length;
+            var data = (ArrayBuffer)buffer;
+            return AsyncInfo<uint, uint>.Run(() =>
+            {
+                stream().Write(data.Array, data.Offset, (int)data.Length);
+                return data.Length;
+            });
         }
 
         public void Dispose()
