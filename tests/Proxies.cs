@@ -1,3 +1,4 @@
+extern alias Lib;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -9,7 +10,8 @@ using Xunit;
 
 /// <summary>
 /// Starts the real SOCKS5 servers on free loopback ports: danted (no login, CONNECT and UDP
-/// ASSOCIATE) with the config file beside the tests, and microsocks (username/password).
+/// ASSOCIATE) with the config file beside the tests, microsocks (username/password), and the
+/// echo service's replacement, which Configuration.EchoServer is pointed at.
 /// </summary>
 public sealed class Proxies : IDisposable
 {
@@ -17,6 +19,7 @@ public sealed class Proxies : IDisposable
     public const string Password = "secret";
     public readonly IPEndPoint Dante = new IPEndPoint(IPAddress.Loopback, SocketTests.FreePort());
     public readonly IPEndPoint Microsocks = new IPEndPoint(IPAddress.Loopback, SocketTests.FreePort());
+    public readonly IPEndPoint Echo = new IPEndPoint(IPAddress.Loopback, SocketTests.FreePort());
     readonly string config = Path.GetTempFileName();
     readonly List<Process> started = new List<Process>();
 
@@ -26,16 +29,17 @@ public sealed class Proxies : IDisposable
         File.WriteAllText(config, template.Replace("port = 1080", "port = " + Dante.Port));
         Start("/usr/sbin/danted", "-f " + config + " -N 1", Dante);
         Start("/usr/bin/microsocks", "-i 127.0.0.1 -p " + Microsocks.Port + " -u " + Login + " -P " + Password, Microsocks);
+        // Socks5UdpClient asks it again each second, for as long as Mono takes to start it.
+        Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EndPointEcho.exe") + " " + Echo.Port, null);
+        Lib::System.Net.Sockets.Configuration.EchoServer = Echo;
     }
 
     void Start(string program, string arguments, IPEndPoint endPoint)
     {
-        var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+        var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false };
         var process = Process.Start(info);
         started.Add(process);
-        process.BeginErrorReadLine();
-        process.BeginOutputReadLine();
-        for (int attempt = 0; ; attempt++)
+        for (int attempt = 0; endPoint != null; attempt++)
         {
             try
             {

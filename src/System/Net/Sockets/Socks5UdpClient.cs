@@ -307,7 +307,7 @@ namespace System.Net.Sockets
                 // len is the header size, subtracted so the return value counts payload bytes
                 // only.
                 int len = (int)ms.Length;
-                writer.Write(dgram);
+                writer.Write(dgram, 0, bytes);
                 var handler = socket.GetOutputStreamAsync(serverEndPoint.Address.HostName, serverEndPoint.Port.ToString()).AsTask().GetAwaiter().GetResult();
                 var sent = (int)handler.WriteAsync(ms.GetWindowsRuntimeBuffer()).AsTask().GetAwaiter().GetResult();
                 return sent - len;
