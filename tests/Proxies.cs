@@ -36,6 +36,7 @@ public sealed class Proxies : IDisposable
 
     void Start(string program, string arguments, IPEndPoint endPoint)
     {
+        // Output is not redirected: Mono's asynchronous readers would each hold a pool thread.
         var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false };
         var process = Process.Start(info);
         started.Add(process);
