@@ -42,6 +42,17 @@ public class SocketTests
         return Encoding.ASCII.GetString(buffer, 0, n);
     }
 
+    /// <summary>
+    /// Connects the socket to the listener, then sends and receives through it.
+    /// </summary>
+    internal static void AssertPingPong(ISocket socket, TcpListener listener)
+    {
+        socket.EndConnect(socket.BeginConnect(EndPointOf(listener), null, null));
+        Assert.True(socket.Connected);
+        using (var peer = listener.AcceptTcpClient())
+            Assert.Equal("pong", PingPong(socket, peer.GetStream()));
+    }
+
     [Fact]
     public void ClientConnectsSendsAndReceives()
     {
@@ -50,10 +61,7 @@ public class SocketTests
         using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
         {
             Assert.Equal(0, socket.Receive(new byte[4], 0, 4, SocketFlags.None));
-            socket.EndConnect(socket.BeginConnect(EndPointOf(listener), null, null));
-            Assert.True(socket.Connected);
-            using (var peer = listener.AcceptTcpClient())
-                Assert.Equal("pong", PingPong(socket, peer.GetStream()));
+            AssertPingPong(socket, listener);
         }
         listener.Stop();
     }

@@ -26,14 +26,6 @@ public class Socks5Tests
         return new Socks5Socket(config, AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
     }
 
-    static void AssertPingPong(ISocket socket, TcpListener listener)
-    {
-        socket.EndConnect(socket.BeginConnect(SocketTests.EndPointOf(listener), null, null));
-        Assert.True(socket.Connected);
-        using (var peer = listener.AcceptTcpClient())
-            Assert.Equal("pong", SocketTests.PingPong(socket, peer.GetStream()));
-    }
-
     [Fact]
     public void ConnectsThroughProxyWithoutLogin()
     {
@@ -41,7 +33,7 @@ public class Socks5Tests
         listener.Start();
         foreach (var proxy in new EndPoint[] { proxies.Dante, new DnsEndPoint("localhost", proxies.Dante.Port) })
             using (var socket = NewSocket(proxy))
-                AssertPingPong(socket, listener);
+                SocketTests.AssertPingPong(socket, listener);
         listener.Stop();
     }
 
@@ -52,7 +44,7 @@ public class Socks5Tests
         listener.Start();
         var target = SocketTests.EndPointOf(listener);
         using (var socket = NewSocket(proxies.Microsocks, Proxies.Login, Proxies.Password))
-            AssertPingPong(socket, listener);
+            SocketTests.AssertPingPong(socket, listener);
         // The proxy's own refusals pass through Connect as the helper throws them.
         using (var socket = NewSocket(proxies.Microsocks, Proxies.Login, "wrong"))
             Assert.Throws<UnauthorizedAccessException>(() => socket.EndConnect(socket.BeginConnect(target, null, null)));
