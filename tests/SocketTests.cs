@@ -107,6 +107,10 @@ public class SocketTests
                         Assert.Equal("pong", PingPong(accepted, client.GetStream()));
                     }
                 }
+                var accepting = server.BeginAccept(null, null);
+                server.Close();
+                Assert.True(accepting.AsyncWaitHandle.WaitOne(5000));
+                Assert.Throws<ObjectDisposedException>(() => server.EndAccept(accepting));
             }
         }
         finally

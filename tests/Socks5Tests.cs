@@ -54,13 +54,19 @@ public class Socks5Tests
     }
 
     [Fact]
-    public void RefusedTargetThrows()
+    public void RefusedTargetOrProxyThrows()
     {
         using (var socket = NewSocket(proxies.Dante))
         {
             var closed = new IPEndPoint(IPAddress.Loopback, SocketTests.FreePort());
             Assert.Throws<SocketException>(() => socket.EndConnect(socket.BeginConnect(closed, null, null)));
             Assert.False(socket.Connected);
+        }
+        using (var socket = NewSocket(new IPEndPoint(IPAddress.Loopback, SocketTests.FreePort())))
+        {
+            var target = new IPEndPoint(IPAddress.Loopback, SocketTests.FreePort());
+            var failure = Assert.Throws<SocketException>(() => socket.EndConnect(socket.BeginConnect(target, null, null)));
+            Assert.Equal(SocketError.ConnectionRefused, failure.SocketErrorCode);
         }
     }
 

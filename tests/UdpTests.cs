@@ -48,7 +48,8 @@ public class UdpTests
         using (var peer = Peer("127.0.0.1"))
         {
             var peerEndPoint = (IPEndPoint)peer.Client.LocalEndPoint;
-            var client = new Socks5UdpClient(config, 0);
+            // Bound at the first send, as nothing was bound at construction.
+            var client = new Socks5UdpClient(config);
             Assert.Equal(4, client.Send(Ping, 4, peerEndPoint));
             EchoOnce(peer);
             IPEndPoint from = null;

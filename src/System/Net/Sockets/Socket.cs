@@ -196,10 +196,13 @@ namespace System.Net.Sockets
 			Socket s;
 			lock (socketQueue)
 			{
-				// Waits only when the queue is empty; a connection queued before the call is taken
-				// at once.
-				if (socketQueue.Count == 0)
+				// Waits only while the queue is empty; a connection queued before the call is taken
+				// at once, and Dispose wakes the waiters to throw.
+				while (socketQueue.Count == 0)
+				{
 					Monitor.Wait(socketQueue);
+					EnsureNotDisposed();
+				}
 				s = socketQueue.Dequeue();
 			}
 			return s;
@@ -219,8 +222,13 @@ namespace System.Net.Sockets
 			IPEndPoint ep = (IPEndPoint)localEP;
 			StreamSocketListener l = new StreamSocketListener();
 			l.ConnectionReceived += streamSocketListener_ConnectionReceived;
-			// The listener is stored only after binding succeeds.
-			l.BindEndpointAsync(ep.Address.HostName, ep.Port.ToString()).GetAwaiter().GetResult();
+			// The listener is stored only after binding succeeds, and disposed if it fails.
+			try {
+				l.BindEndpointAsync(ep.Address.HostName, ep.Port.ToString()).GetAwaiter().GetResult();
+			} catch {
+				l.Dispose();
+				throw;
+			}
 			streamSocketListener = l;
 		}
 		public AddressFamily AddressFamily { get; private set; }
@@ -254,6 +262,9 @@ namespace System.Net.Sockets
 
 			}
 			disposed = true;
+			if (disposing && socketQueue != null)
+				lock (socketQueue)
+					Monitor.PulseAll(socketQueue);
 		}
 		~Socket()
 		{

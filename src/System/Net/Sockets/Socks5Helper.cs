@@ -105,7 +105,7 @@ namespace System.Net.Sockets
                     }
                     catch (Exception)
                     {
-
+                        throw;
                     }
                 }
 
@@ -208,7 +208,7 @@ namespace System.Net.Sockets
                 ms.Seek(1, SeekOrigin.Begin);
                 byte response = reader.ReadByte();
                 if (response != 0)
-                    throw new Exception(ErrorMsgs[response]);
+                    ThrowError(response);
                 reader.ReadByte();
                 var type = reader.ReadByte();
                 byte[] remoteAddr;
@@ -256,7 +256,7 @@ namespace System.Net.Sockets
                 ms.Seek(1, SeekOrigin.Begin);
                 byte response = reader.ReadByte();//response
                 if (response != 0)
-                    throw new System.Exception(ErrorMsgs[response]);
+                    ThrowError(response);
                 reader.ReadByte();//rsv
                 var type = reader.ReadByte();
                 byte[] remoteAddr;

@@ -100,6 +100,7 @@ namespace System.Net.Sockets
             {
                 streamSocket.Dispose();
                 streamSocket = null;
+                Connected = false;
             }
 
             StreamSocket conn = Socks5Helper.ConnectProxy(config.Proxy, config.Login, config.Password);

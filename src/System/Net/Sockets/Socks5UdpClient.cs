@@ -178,7 +178,7 @@ namespace System.Net.Sockets
             IPEndPoint clientEP = new IPEndPoint(remote, int.Parse(args.RemotePort));
 
             // Only datagrams from the relay are accepted; everything else is dropped.
-            if (!serverEndPoint.Equals(clientEP))
+            if (!clientEP.Equals(serverEndPoint))
                 return;//drop packet
 
             ReceiveData data = new ReceiveData();
@@ -231,10 +231,13 @@ namespace System.Net.Sockets
 
             lock (queue)
             {
-                // A single Wait suffices because each Enqueue pulses once; Receive blocks with no
-                // timeout until a datagram arrives.
-                if (queue.Count == 0)
+                // Receive blocks with no timeout until a datagram arrives; another waiter may take
+                // it first, and Dispose wakes the waiters to throw.
+                while (queue.Count == 0)
+                {
                     Monitor.Wait(queue);
+                    EnsureNotDisposed();
+                }
 
                 var data=queue.Dequeue();
                 return data;
@@ -278,6 +281,9 @@ namespace System.Net.Sockets
         {
             EnsureNotDisposed();
 
+            if (connection == null)
+                ProxyUdpBind(0);
+
             // Header: 2 reserved bytes, fragment 0, address type, address, port; 10 bytes for
             // IPv4, e.g. then a 100-byte payload sends 110.
             using (var ms = new MemoryStream(256 + dgram.Length))
@@ -308,9 +314,11 @@ namespace System.Net.Sockets
                 // only.
                 int len = (int)ms.Length;
                 writer.Write(dgram, 0, bytes);
-                var handler = socket.GetOutputStreamAsync(serverEndPoint.Address.HostName, serverEndPoint.Port.ToString()).AsTask().GetAwaiter().GetResult();
-                var sent = (int)handler.WriteAsync(ms.GetWindowsRuntimeBuffer()).AsTask().GetAwaiter().GetResult();
-                return sent - len;
+                using (var handler = socket.GetOutputStreamAsync(serverEndPoint.Address.HostName, serverEndPoint.Port.ToString()).AsTask().GetAwaiter().GetResult())
+                {
+                    var sent = (int)handler.WriteAsync(ms.GetWindowsRuntimeBuffer()).AsTask().GetAwaiter().GetResult();
+                    return sent - len;
+                }
             }
         }
 
@@ -341,6 +349,8 @@ namespace System.Net.Sockets
             {
                 ((IDisposable)socket).Dispose();
                 socket = null;
+                lock (queue)
+                    Monitor.PulseAll(queue);
             }
             if (connection != null)
             {
