@@ -107,7 +107,7 @@ namespace System.Net.Sockets
 		void EnsureConnected()
 		{
 			if (!Connected)
-				throw new System.Net.Sockets.SocketException( 10057 );
+				throw new System.Net.Sockets.SocketException((int)SocketError.NotConnected);
 		}
 
 

@@ -347,7 +347,7 @@ namespace System.Net.Sockets
         {
             if (socket != null)
             {
-                ((IDisposable)socket).Dispose();
+                socket.Dispose();
                 socket = null;
                 lock (queue)
                     Monitor.PulseAll(queue);
@@ -355,7 +355,7 @@ namespace System.Net.Sockets
             if (connection != null)
             {
 
-                ((IDisposable)connection).Dispose();
+                connection.Dispose();
                 connection = null;
             }
 
