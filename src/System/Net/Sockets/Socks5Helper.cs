@@ -103,10 +103,6 @@ namespace System.Net.Sockets
                     {
                         throw new SocketException((int)SocketError.TimedOut);
                     }
-                    catch (Exception)
-                    {
-                        throw;
-                    }
                 }
 
                 using (var ms = new MemoryStream(256))
