@@ -117,8 +117,7 @@ namespace System.Net.Sockets
 		int Send(byte[] buffer, int offset, int size, SocketFlags socketFlags)
 		{
 			EnsureConnected();
-			var res = streamSocket.OutputStream.WriteAsync( buffer.AsBuffer(offset, size) ).GetAwaiter().GetResult();
-			return (int)res;
+			return (int)streamSocket.OutputStream.WriteAsync( buffer.AsBuffer(offset, size) ).GetAwaiter().GetResult();
 		}
 		public IAsyncResult BeginSend(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
 		{

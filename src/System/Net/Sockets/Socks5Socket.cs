@@ -150,8 +150,7 @@ namespace System.Net.Sockets
         {
             EnsureConnected();
 
-            uint numSTotl = (streamSocket.OutputStream.WriteAsync(buffer.AsBuffer(offset, size))).AsTask().GetAwaiter().GetResult();
-            return (int)numSTotl;
+            return (int)streamSocket.OutputStream.WriteAsync(buffer.AsBuffer(offset, size)).AsTask().GetAwaiter().GetResult();
         }
 
         public IAsyncResult BeginSend(byte[] buffer, int offset, int size, SocketFlags socketFlags, AsyncCallback callback, object state)
@@ -180,9 +179,7 @@ namespace System.Net.Sockets
 
                 IBuffer ibuf = streamSocket.InputStream.ReadAsync(buffer.AsBuffer(offset, size), (uint)size, options).AsTask().GetAwaiter().GetResult();
 
-                int readed = (int)ibuf.Length;
-
-                return readed;
+                return (int)ibuf.Length;
             }
             catch (Exception)
             {

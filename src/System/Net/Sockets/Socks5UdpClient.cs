@@ -239,8 +239,7 @@ namespace System.Net.Sockets
                     EnsureNotDisposed();
                 }
 
-                var data=queue.Dequeue();
-                return data;
+                return queue.Dequeue();
             }
         }
 
