@@ -62,18 +62,18 @@ namespace System.Net.Sockets
 		Socket(global::Windows.Networking.Sockets.StreamSocket streamSocket) : this()
 		{
 			this.streamSocket = streamSocket;
-			IPAddress add = IPAddress.Parse(streamSocket.Information.RemoteAddress.CanonicalName);
+			IPAddress address = IPAddress.Parse(streamSocket.Information.RemoteAddress.CanonicalName);
 			// The port arrives as text and is parsed with invariant culture.
 			int port = int.Parse(streamSocket.Information.RemotePort, CultureInfo.InvariantCulture);
-			RemoteEndPoint = new IPEndPoint(add, port);
+			RemoteEndPoint = new IPEndPoint(address, port);
 		}
 		void streamSocketListener_ConnectionReceived(StreamSocketListener sender, StreamSocketListenerConnectionReceivedEventArgs args)
 		{
 			if (args.Socket != null)
 			{
-				IPAddress add = IPAddress.Parse(args.Socket.Information.RemoteHostName.CanonicalName);
+				IPAddress address = IPAddress.Parse(args.Socket.Information.RemoteHostName.CanonicalName);
 				// Connections whose address fails the filter are closed at once and never queued.
-				if (!Filtering.CheckAddress(add))
+				if (!Filtering.CheckAddress(address))
 				{
 					args.Socket.Dispose();
 					return;

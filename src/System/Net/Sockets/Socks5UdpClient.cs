@@ -284,7 +284,7 @@ namespace System.Net.Sockets
                 ProxyUdpBind(0);
 
             // Header: 2 reserved bytes, fragment 0, address type, address, port; 10 bytes for
-            // IPv4, e.g. then a 100-byte payload sends 110.
+            // IPv4, so a 100-byte payload sends 110.
             using (var ms = new MemoryStream(256 + dgram.Length))
             using (var writer = new BinaryWriter(ms, DefaultEncoding.Instance))
             {
@@ -313,9 +313,9 @@ namespace System.Net.Sockets
                 // only.
                 int len = (int)ms.Length;
                 writer.Write(dgram, 0, bytes);
-                using (var handler = socket.GetOutputStreamAsync(serverEndPoint.Address.HostName, serverEndPoint.Port.ToString()).AsTask().GetAwaiter().GetResult())
+                using (var output = socket.GetOutputStreamAsync(serverEndPoint.Address.HostName, serverEndPoint.Port.ToString()).AsTask().GetAwaiter().GetResult())
                 {
-                    var sent = (int)handler.WriteAsync(ms.GetWindowsRuntimeBuffer()).AsTask().GetAwaiter().GetResult();
+                    var sent = (int)output.WriteAsync(ms.GetWindowsRuntimeBuffer()).AsTask().GetAwaiter().GetResult();
                     return sent - len;
                 }
             }
