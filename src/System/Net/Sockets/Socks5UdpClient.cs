@@ -151,7 +151,6 @@ namespace System.Net.Sockets
                 // Four attempts with 1 s waits, so it gives up after about 4 seconds.
                 for (int att = 4; att > 0; att--)
                 {
-                    // The echo service is the one Configuration.EchoServer names.
                     using (var writer = inner.GetOutputStreamAsync(Configuration.EchoServer.Address.HostName, Configuration.EchoServer.Port.ToString()).AsTask().GetAwaiter().GetResult())
                     {
                         writer.WriteAsync(Configuration.ZeroBuffer).AsTask().GetAwaiter().GetResult();
